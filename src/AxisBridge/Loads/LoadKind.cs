@@ -1,0 +1,11 @@
+namespace AxisBridge.Loads
+{
+    public enum LoadKind
+    {
+        Nodal,
+        MemberPoint,
+        MemberDist,
+        SurfaceArea,
+        SurfacePoint
+    }
+}
