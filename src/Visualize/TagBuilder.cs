@@ -111,8 +111,8 @@ namespace AxisBridge.Visualize
         {
             bool area = obj.Geometry is Curve == false || obj.Attributes.GetUserString("Ax_FEType") != null;
             LoadKind kind = key == "Ax_NodalLoad" ? LoadKind.Nodal
-                : key == "Ax_PointLoad" ? (area ? LoadKind.PointOnPanel : LoadKind.Point)
-                : (area ? LoadKind.Panel : LoadKind.Line);
+                : key == "Ax_PointLoad" ? (area ? LoadKind.SurfacePoint : LoadKind.MemberPoint)
+                : (area ? LoadKind.SurfaceArea : LoadKind.MemberDist);
             if (!LoadRow.TryParse(kind, value, out var row)) return Label("Load", value);
             string text = row.Summary(kind);
             return text.Length <= 40 ? text : text.Substring(0, 39) + "…";

@@ -11,6 +11,7 @@ using AxisBridge.Attributes;
 using AxisBridge.Layers;
 using AxisBridge.Library;
 using AxisBridge.Loads;
+using Point = Rhino.Geometry.Point;
 
 namespace AxisBridge.Export
 {

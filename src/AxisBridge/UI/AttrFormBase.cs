@@ -8,6 +8,7 @@ using AxisBridge.Loads;
 using Rhino;
 using Rhino.Geometry;
 using Rhino.Input.Custom;
+using Point = System.Drawing.Point;
 
 namespace AxisBridge.UI
 {
@@ -106,7 +107,7 @@ namespace AxisBridge.UI
         /// <summary>Material/section fields hook the library dropdowns and a manage button.</summary>
         protected ComboField MaterialField(out Button libButton)
         {
-            var f = Track(new ComboField("Ax_Material", allowVaries: true));
+            var f = Track(new ComboField("Ax_Material", editable: true));
             f.SetItems(Library.MaterialNames());
             materialFields.Add(f);
             libButton = LibraryButton(LibraryForm.TabMaterials);
@@ -115,7 +116,7 @@ namespace AxisBridge.UI
 
         protected ComboField SectionField(out Button libButton)
         {
-            var f = Track(new ComboField("Ax_Section", allowVaries: true));
+            var f = Track(new ComboField("Ax_Section", editable: true));
             f.SetItems(Library.SectionNames());
             sectionFields.Add(f);
             libButton = LibraryButton(LibraryForm.TabSections);

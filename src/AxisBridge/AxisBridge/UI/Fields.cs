@@ -205,7 +205,11 @@ namespace AxisBridge.UI
             Apply();
         }
 
-        void Apply() => SendMessage(Handle, 0x1501 /*EM_SETCUEBANNER*/, (IntPtr)1 /*show even when focused*/, cue);
+        void Apply()
+        {
+            try { SendMessage(Handle, 0x1501 /*EM_SETCUEBANNER*/, (IntPtr)1 /*show even when focused*/, cue); }
+            catch (TypeLoadException) { }   // no user32 cue banner under Mono: the box works without its watermark
+        }
     }
 
     /// <summary>Free-text field, e.g. a tag name. Watermarks the suggested default in grey until the user types (a TextBox.Text still returns "" until then, so an all-untouched field writes nothing).</summary>
