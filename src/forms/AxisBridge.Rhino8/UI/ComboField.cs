@@ -17,6 +17,8 @@ public class ComboField : Field {
       MaxDropDownItems = 20 };
     Combo.SelectedIndexChanged += (s,e)=>RaiseChanged();
     if (editable) Combo.TextChanged += (s,e)=>RaiseChanged();
+    // Mono shows an editable combo on a tab page blank when its text was set before it had a handle: set it again
+    if (editable) Combo.HandleCreated += (s,e)=>{ bool ld = loading; loading = true; string t = Combo.Text; Combo.Text = t + " "; Combo.Text = t; loading = ld; };
   }
   public override Control Control { get { return Combo; } }
   public void SetItems(IEnumerable<KeyValuePair<string,string>> pairs){
