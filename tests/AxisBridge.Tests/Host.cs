@@ -27,9 +27,12 @@ namespace AxisBridge.Tests
             var timer = new Timer { Interval = 150 };
             timer.Tick += (s, e) =>
             {
-                seen.RemoveWhere(f => !f.Visible);
                 foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
-                    if (f.Visible && seen.Add(f)) onForm?.Invoke(f);
+                    if (f.Visible && onForm != null && seen.Add(f))
+                    {
+                        f.VisibleChanged += (o, a) => seen.Remove(f);   // a form shown again is handed on again
+                        f.BeginInvoke(onForm, f);
+                    }
             };
             timer.Start();
             try
