@@ -33,6 +33,10 @@ namespace AxisBridge.Tests
             Assert.Equal("pinned", a.Attributes.GetUserString("Ax_Support"));
             Assert.Equal("LC=Dead; F=0,0,-10,0,0,0", a.Attributes.GetUserString("Ax_NodalLoad"));
             Assert.Equal(a.Id.ToString(), a.Attributes.GetUserString("Ax_Guid"));
+
+            Result untouched = Host.Run(new AxPointCommand(), doc, "3\n", out string nothing, f => Host.Click(f, "Apply"));
+            Assert.Equal(Result.Nothing, untouched);
+            Assert.Contains("Nothing was changed.", nothing);
         }
     
         [Fact]
