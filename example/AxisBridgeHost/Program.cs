@@ -37,6 +37,7 @@ namespace AxisBridgeHost
                 if (line == null || line.Equals("Exit", StringComparison.OrdinalIgnoreCase)) return;
                 if (line.Length == 0) continue;
                 if (line.Equals("List", StringComparison.OrdinalIgnoreCase)) { List(doc); continue; }
+                if (line.Equals("Esc", StringComparison.OrdinalIgnoreCase)) { doc.Objects.UnselectAll(); continue; }   // as in Rhino: clears the selection
                 Command command = commands.Find(c => c.EnglishName.Equals(line, StringComparison.OrdinalIgnoreCase));
                 if (command == null) { Console.WriteLine("Unknown command: " + line); continue; }
                 if (!loaded) loaded = Load(plugIn);

@@ -90,7 +90,7 @@ namespace Rhino.Input.Custom
             foreach (var kv in choices) Console.WriteLine("  {0,-7} {1}", kv.Key, Describe(kv.Value));
             for (;;)
             {
-                string answer = CommandLine.Ask(prompt + (acceptNothing ? " (Enter for none)" : ""));
+                string answer = CommandLine.Ask(prompt);
                 if (CommandLine.IsEsc(answer)) return result = GetResult.Cancel;
                 if (answer.Length == 0) return result = acceptNothing ? GetResult.Nothing : GetResult.Cancel;
                 picked.Clear();

@@ -120,34 +120,55 @@ namespace AxisBridge.Tests
         }
 
         [Fact]
-        public void FormsRefuseABadThicknessOrStiffnessCount()
+        public void FormsRefuseABadThicknessOrStiffnessAndStayOpenForTheCorrection()
         {
             RhinoDoc doc = AxisBridgeHost.Program.SampleModel();
             int refused = 0;
-            Action<Form> drive = null;
-            drive = f =>
+            Action<Form> drive = f =>
             {
-                if (f is DomainAttrForm domain) Host.Get<TextField>(domain, "thickness").Box.Text = "-5";
+                string bad = "-5", good = "220", button = "Apply";
+                TextBox box;
+                if (f is DomainAttrForm) box = Host.Get<TextField>(f, "thickness").Box;
                 else if (f is LineAttrForm line)
                 {
                     Host.Get<ComboField>(line, "type").Assign("Spring");
-                    Host.Get<TextField>(line, "stiffness").Box.Text = "1,2,3";
+                    box = Host.Get<TextField>(line, "stiffness").Box;
+                    bad = "1,2,3";
+                    good = "1,2,3,0,0,0";
+                }
+                else if (f is EdgeHingeForm hinge)
+                {
+                    Host.Get<RadioButton>(hinge, "rSemi").Checked = true;
+                    box = Host.Get<TextBox>(hinge, "semi");
+                    bad = "abc";
+                    good = "5000";
+                    button = "Create";
                 }
                 else
                 {
-                    refused++;
+                    refused++;   // the warning
                     f.Close();
-                    Form owner = Application.OpenForms.Cast<Form>().First(o => o is AttrFormBase);
-                    owner.BeginInvoke(new Action(() => Host.Click(owner, "Cancel")));
                     return;
                 }
-                Host.Click(f, "Apply");
+                box.Text = bad;
+                Host.Click(f, button);   // refused: once the loop is idle, the same dialog takes the corrected value
+                EventHandler correct = null;
+                correct = (s, e) =>
+                {
+                    Application.Idle -= correct;
+                    if (f.IsDisposed) return;
+                    box.Text = good;
+                    Host.Click(f, button);
+                };
+                Application.Idle += correct;
             };
-            Assert.Equal(Result.Cancel, Host.Run(new AxDomainCommand(), doc, "9\n", out _, drive));
-            Assert.Equal(Result.Cancel, Host.Run(new AxLineCommand(), doc, "4\n", out _, drive));
-            Assert.Equal(2, refused);
-            Assert.Null(Named(doc, "Slab").Attributes.GetUserString("Ax_Thickness"));
-            Assert.Null(Named(doc, "Line").Attributes.GetUserString("Ax_Stiffness"));
+            Assert.Equal(Result.Success, Host.Run(new AxDomainCommand(), doc, "9\n", out _, drive));
+            Assert.Equal(Result.Success, Host.Run(new AxLineCommand(), doc, "4\n", out _, drive));
+            Assert.Equal(Result.Success, Host.Run(new AxEdgeHingeCommand(), doc, "10:e1\n\n", out _, drive));
+            Assert.Equal(3, refused);
+            Assert.Equal("220", Named(doc, "Slab").Attributes.GetUserString("Ax_Thickness"));
+            Assert.Equal("1,2,3,0,0,0", Named(doc, "Line").Attributes.GetUserString("Ax_Stiffness"));
+            Assert.Equal("1e10,1e10,1e10,5000,1e10,1e10", doc.Objects.Last().Attributes.GetUserString("Ax_Stiffness"));
         }
 
         [Fact]

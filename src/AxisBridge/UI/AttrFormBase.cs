@@ -49,6 +49,7 @@ namespace AxisBridge.UI
 
             var panel = Theme.Buttons(this, "Apply", out Button ok, out Button cancel,
                 state.Count > 1 ? "Only the fields you change are written; everything shown as \u2039varies\u203A keeps each object's own value." : null);
+            ok.DialogResult = DialogResult.None;   // Apply closes the form only once the input passes
             ok.Click += (s, e) => Apply();
 
             Controls.Add(Tabs);
@@ -259,6 +260,7 @@ namespace AxisBridge.UI
                 foreach (var n in sec.Split(';'))
                     if (Library.EnsureSection(n)) LibraryChanged = true;
             Result = edit;
+            DialogResult = DialogResult.OK;
         }
 
         /// <summary>Document unit value for a metre-length label.</summary>

@@ -339,6 +339,7 @@ namespace AxisBridge.UI
 
             Button create, close;
             Panel buttons = Theme.Buttons(this, "Create", out create, out close);
+            create.DialogResult = DialogResult.None;   // Ok_Click closes the form only once the input passes
             create.Click += Ok_Click;
 
             Controls.Add(page);
@@ -380,6 +381,7 @@ namespace AxisBridge.UI
                 }
                 Stiffness = s;
             }
+            DialogResult = DialogResult.OK;
         }
     }
 
