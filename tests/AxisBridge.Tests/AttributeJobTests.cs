@@ -124,6 +124,7 @@ namespace AxisBridge.Tests
         {
             RhinoDoc doc = AxisBridgeHost.Program.SampleModel();
             int refused = 0;
+            bool custom = false;
             Action<Form> drive = f =>
             {
                 string bad = "-5", good = "220", button = "Apply";
@@ -138,10 +139,10 @@ namespace AxisBridge.Tests
                 }
                 else if (f is EdgeHingeForm hinge)
                 {
-                    Host.Get<RadioButton>(hinge, "rSemi").Checked = true;
-                    box = Host.Get<TextBox>(hinge, "semi");
-                    bad = "abc";
-                    good = "5000";
+                    Host.Get<RadioButton>(hinge, custom ? "rCustom" : "rSemi").Checked = true;
+                    box = Host.Get<TextBox>(hinge, custom ? "custom" : "semi");
+                    bad = custom ? "1e10,1e10,1e10,x,1e10,1e10" : "abc";
+                    good = custom ? "1e10,1e10,1e10,0,0,1e10" : "5000";
                     button = "Create";
                 }
                 else
@@ -169,6 +170,10 @@ namespace AxisBridge.Tests
             Assert.Equal("220", Named(doc, "Slab").Attributes.GetUserString("Ax_Thickness"));
             Assert.Equal("1,2,3,0,0,0", Named(doc, "Line").Attributes.GetUserString("Ax_Stiffness"));
             Assert.Equal("1e10,1e10,1e10,5000,1e10,1e10", doc.Objects.Last().Attributes.GetUserString("Ax_Stiffness"));
+            custom = true;   // six pieces, one of them no number
+            Assert.Equal(Result.Success, Host.Run(new AxEdgeHingeCommand(), doc, "10:e1\n\n", out _, drive));
+            Assert.Equal(4, refused);
+            Assert.Equal("1e10,1e10,1e10,0,0,1e10", doc.Objects.Last().Attributes.GetUserString("Ax_Stiffness"));
         }
 
         [Fact]

@@ -269,9 +269,15 @@ namespace AxisBridge.UI
             return null;
         }
 
-        private static int CountNumbers(string s)
+        internal static int CountNumbers(string s)
         {
-            return string.IsNullOrWhiteSpace(s) ? 0 : s.Split(',').Length;
+            if (string.IsNullOrWhiteSpace(s)) return 0;
+            string[] parts = s.Split(',');
+            double d;
+            foreach (string p in parts)   // a blank or non-numeric piece is no number: the count fails
+                if (!double.TryParse(p.Trim(), System.Globalization.NumberStyles.Float,
+                        System.Globalization.CultureInfo.InvariantCulture, out d)) return 0;
+            return parts.Length;
         }
     }
 }

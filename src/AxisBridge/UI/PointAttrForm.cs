@@ -373,7 +373,7 @@ namespace AxisBridge.UI
             else
             {
                 string s = custom.Text.Trim();
-                if (s.Split(',').Length != 6)
+                if (LineAttrForm.CountNumbers(s) != 6)
                 {
                     MessageBox.Show(this, "Custom stiffness needs 6 comma-separated numbers.", Text);
                     DialogResult = DialogResult.None;

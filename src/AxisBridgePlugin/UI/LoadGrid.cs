@@ -378,7 +378,7 @@ namespace AxisBridge.UI
             string name = grid.Columns[e.ColumnIndex].Name;
             if (specs.Find(c => c.Name == name) == null) return;
             string text = ((e.FormattedValue as string) ?? "").Trim();
-            if (text.Length == 0) return;
+            if (text.Length == 0) { grid.Rows[e.RowIndex].ErrorText = ""; return; }
             double d;
             if (!TryNum(text, out d))
             {

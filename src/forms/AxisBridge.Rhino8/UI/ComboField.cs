@@ -60,7 +60,7 @@ public class ComboField : Field {
       }
     }
     if (editable) { Combo.SelectedIndex = -1; Combo.Text = value; }
-    else if (Combo.Items.Count > 0) Combo.SelectedIndex = variesItemPresent ? 1 : 0;
+    else if (Combo.Items.Count > (variesItemPresent ? 1 : 0)) Combo.SelectedIndex = variesItemPresent ? 1 : 0;
   }
   protected override void SetVaries(){
     if (!variesItemPresent){ variesItemPresent = true; Combo.Items.Insert(0, "‹varies - keep each object's value›"); }
