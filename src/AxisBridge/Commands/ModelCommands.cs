@@ -99,14 +99,14 @@ namespace AxisBridge.Commands
                 : "model_axisbridge.json";
 
             string outputPath;
-            using (var ofd = new SaveFileDialog())
+            using (var dialog = new SaveFileDialog())
             {
-                ofd.Title = "Export AxisBridge Structural JSON";
-                ofd.Filter = "AxisBridge JSON (*.json)|*.json|All Files (*.*)|*.*";
-                ofd.InitialDirectory = dir;
-                ofd.FileName = name;
-                if (ofd.ShowDialog(AttrCommandRunner.RhinoOwner()) != DialogResult.OK) return Rhino.Commands.Result.Cancel;
-                outputPath = ofd.FileName;
+                dialog.Title = "Export AxisBridge Structural JSON";
+                dialog.Filter = "AxisBridge JSON (*.json)|*.json|All Files (*.*)|*.*";
+                dialog.InitialDirectory = dir;
+                dialog.FileName = name;
+                if (dialog.ShowDialog(AttrCommandRunner.RhinoOwner()) != DialogResult.OK) return Rhino.Commands.Result.Cancel;
+                outputPath = dialog.FileName;
             }
 
             try
@@ -154,8 +154,8 @@ namespace AxisBridge.Commands
             var eligible = new List<RhinoObject>();
             // Locked objects included - a structure is routinely locked as a unit.
             // Only hidden/template/tag-tree objects are skipped.
-            var locked = new ObjectEnumeratorSettings { NormalObjects = true, LockedObjects = true };
-            foreach (var o in doc.Objects.FindByFilter(locked))
+            var settings = new ObjectEnumeratorSettings { NormalObjects = true, LockedObjects = true };
+            foreach (var o in doc.Objects.FindByFilter(settings))
             {
                 if (o == null || AxLayers.IsOnTagTree(doc, o)) continue;
                 eligible.Add(o);
@@ -210,8 +210,8 @@ namespace AxisBridge.Commands
 
             // Locked objects included - RELATED locking is how a structure stays grouped, so a locked member would otherwise be silently skipped
             // while the rest of its group moved, leaving it stranded on the wrong layer. Hidden/template/tag-tree objects are skipped.
-            var locked = new ObjectEnumeratorSettings { NormalObjects = true, LockedObjects = true };
-            foreach (var obj in doc.Objects.FindByFilter(locked))
+            var settings = new ObjectEnumeratorSettings { NormalObjects = true, LockedObjects = true };
+            foreach (var obj in doc.Objects.FindByFilter(settings))
             {
                 if (obj == null || obj.Geometry == null || AxLayers.IsOnTagTree(doc, obj)) continue;
                 var attrs = AttrReader.GetAxAttributes(obj);

@@ -95,9 +95,9 @@ namespace AxisBridge.Layers
             var matching = new List<int>();
             for (int i = 0; i < doc.Layers.Count; i++)
             {
-                Layer L = doc.Layers[i];
-                if (L.IsDeleted) continue;
-                if (i == rootIndex || L.FullPath.StartsWith(rootName + Sep,
+                Layer layer = doc.Layers[i];
+                if (layer.IsDeleted) continue;
+                if (i == rootIndex || layer.FullPath.StartsWith(rootName + Sep,
                         StringComparison.OrdinalIgnoreCase))
                     matching.Add(i);
             }

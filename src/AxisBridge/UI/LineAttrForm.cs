@@ -230,7 +230,7 @@ namespace AxisBridge.UI
             bool isMember = mixed || t == "Beam" || t == "Rib" || t == "Truss";
             bool member3D = mixed || t == "Beam" || t == "Rib";
             bool isSpring = mixed || t == "Spring";
-            bool isPinned = mixed || t == "EdgeHinge";
+            bool isHinge = mixed || t == "EdgeHinge";
             bool isLink = mixed || t == "NodeLink";
             bool isRigid = mixed || t == "RigidLink";
 
@@ -239,15 +239,15 @@ namespace AxisBridge.UI
             rowEcc.Visible = member3D;
 
             rowSpringNote.Visible = isSpring;
-            rowStiff.Visible = isSpring || isPinned;
+            rowStiff.Visible = isSpring || isHinge;
             rowCoupled.Visible = isLink;
-            rowHinge.Visible = isPinned;
+            rowHinge.Visible = isHinge;
             rowRigidNote.Visible = isRigid;
 
             List<TabPage> pages = new List<TabPage>();
             if (isMember)
                 pages.Add(pageMember);
-            if (isSpring || isPinned || isLink || isRigid)
+            if (isSpring || isHinge || isLink || isRigid)
                 pages.Add(pageLink);
             if (mixed || t == "Rib" || t == "Simple")
                 pages.Add(pageSupport);

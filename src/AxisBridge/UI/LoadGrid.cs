@@ -55,8 +55,8 @@ namespace AxisBridge.UI
             var add = SmallButton("+ Add");
             var dup = SmallButton("Duplicate");
             var del = SmallButton("Remove");
-            var cases = SmallButton("Load cases...");
-            top.Controls.AddRange(new Control[] { head, add, dup, del, cases });
+            var manageCases = SmallButton("Load cases...");
+            top.Controls.AddRange(new Control[] { head, add, dup, del, manageCases });
 
             banner = new Label
             {
@@ -99,7 +99,7 @@ namespace AxisBridge.UI
             add.Click += (s, e) => AddRow(null);
             dup.Click += (s, e) => { int i = CurrentIndex(); if (i >= 0) AddRow(rows[i].Clone()); };
             del.Click += (s, e) => RemoveCurrent();
-            cases.Click += (s, e) => ManageCasesRequested?.Invoke(this);
+            manageCases.Click += (s, e) => ManageCasesRequested?.Invoke(this);
 
             Controls.Add(grid);
             Controls.Add(hint);

@@ -141,7 +141,7 @@ namespace AxisBridge.UI
             pick = new Button { Text = "Pick members...", AutoSize = true, Height = 25 };
             clear = new Button { Text = "Clear", AutoSize = true, Height = 25 };
             pick.Click += (s, e) => { if (PickRequested != null) PickRequested(); };
-            clear.Click += (s, e) => { ids.Clear(); Changed2(); };
+            clear.Click += (s, e) => { ids.Clear(); ChoiceChanged(); };
 
             FlowLayoutPanel row = new FlowLayoutPanel { AutoSize = true, WrapContents = false,
                 Margin = new Padding(0) };
@@ -153,12 +153,12 @@ namespace AxisBridge.UI
             panel.Controls.Add(rOnly, 0, 1);
             panel.Controls.Add(row, 0, 2);
 
-            rAuto.CheckedChanged += (s, e) => { if (rAuto.Checked) { none = false; Changed2(); } };
-            rOnly.CheckedChanged += (s, e) => { if (rOnly.Checked) { none = false; Changed2(); } };
+            rAuto.CheckedChanged += (s, e) => { if (rAuto.Checked) { none = false; ChoiceChanged(); } };
+            rOnly.CheckedChanged += (s, e) => { if (rOnly.Checked) { none = false; ChoiceChanged(); } };
             UpdateState();
         }
 
-        void Changed2()
+        void ChoiceChanged()
         {
             UpdateState();
             RaiseChanged();
@@ -400,15 +400,15 @@ namespace AxisBridge.UI
         {
             TypeStrip.Visible = false;
 
-            FieldPage support_page = new FieldPage();
-            support_page.Section("Nodal support");
+            FieldPage supportPage = new FieldPage();
+            supportPage.Section("Nodal support");
             support = Track(new SupportField(false));
-            support_page.Add("Support", support.Control,
+            supportPage.Add("Support", support.Control,
                 "A point becomes an AxisVM node. A point lying on a member is connected to it automatically on import.");
-            support_page.Section("AxisVM parts");
+            supportPage.Section("AxisVM parts");
             parts = Track(new TextField("Ax_Parts", "e.g. Column bases"));
-            support_page.Add("Parts", parts.Control, "Semicolon-separated part names.");
-            AddPage("Support", support_page);
+            supportPage.Add("Parts", parts.Control, "Semicolon-separated part names.");
+            AddPage("Support", supportPage);
 
             LoadGrid loads = Grid(LoadKind.Nodal, "Ax_NodalLoad", "Nodal loads",
                 "One row per load in global directions - add a row per load case (Duplicate moves to the next case).");

@@ -53,7 +53,7 @@ namespace AxisBridge.Visualize
 
                 for (int ci = 0; ci < Categories.Length; ci++)
                 {
-                    var (category, key, completeList) = Categories[ci];
+                    var (category, key, isLoadList) = Categories[ci];
                     if (key == "Ax_Release" && curve != null)
                     {
                         var raw = AttrReader.GetAttribute(obj, "Ax_Release");
@@ -64,14 +64,14 @@ namespace AxisBridge.Visualize
                         made += 2;
                         continue;
                     }
-                    List<string> values = completeList
+                    List<string> values = isLoadList
                         ? AttrReader.GetAttributeList(obj, key)
                         : Single(AttrReader.GetAttribute(obj, key));
                     if (values.Count == 0) continue;
                     int idx = EnsureCat(doc, category, usedCategories, ref categoryCount);
                     foreach (var raw in values)
                     {
-                        string text = completeList ? LoadLabel(key, raw, obj) : Label(category, raw);
+                        string text = isLoadList ? LoadLabel(key, raw, obj) : Label(category, raw);
                         AddDot(doc, idx, text, anchor, ci, spacing, stackAt, obj.Id);
                         made++;
                     }
@@ -95,7 +95,7 @@ namespace AxisBridge.Visualize
         {
             // Successive categories fan out around the anchor; repeats of the same spot stack
             // upward so nothing draws on top of itself.
-            string key = Round(anchor);
+            string key = SpotKey(anchor);
             stack.TryGetValue(key, out int seen);
             stack[key] = seen + 1;
             double angle = categoryIndex * (Math.PI / 6.0);
@@ -194,7 +194,7 @@ namespace AxisBridge.Visualize
             return s;
         }
 
-        private static string Round(Point3d p) =>
+        private static string SpotKey(Point3d p) =>
             string.Format(CultureInfo.InvariantCulture, "{0:F2}_{1:F2}_{2:F2}", p.X, p.Y, p.Z);
 
         private static List<string> Single(string v)
@@ -207,7 +207,7 @@ namespace AxisBridge.Visualize
         // Categories in display order; the index sets the fan-out angle of each tag.
         // The trailing bool marks properties that hold a list of whole loads rather than
         // a single value.
-        private static readonly (string category, string key, bool completeList)[] Categories =
+        private static readonly (string category, string key, bool isLoadList)[] Categories =
         {
             ("Section",       "Ax_Section",       false),
             ("Material",      "Ax_Material",      false),
