@@ -103,7 +103,7 @@ namespace AxisBridge.Commands
         protected override Result RunCommand(RhinoDoc doc, RunMode mode)
         {
             AxLibrary lib = AxLibrary.Load(doc);
-            using (var form = new LibraryForm(lib, 0))
+            using (var form = new LibraryForm(lib, LibraryForm.TabMaterials))
             {
                 if (form.ShowDialog(AttrCommandRunner.RhinoOwner()) != DialogResult.OK
                     || form.Result == null) return Result.Cancel;

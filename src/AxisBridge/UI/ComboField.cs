@@ -27,7 +27,7 @@ public class ComboField : Field {
     try {
       items.Clear(); items.AddRange(pairs);
       Combo.BeginUpdate(); Combo.Items.Clear();
-      if (variesItemPresent) Combo.Items.Add("‹varies - keep each object's value›");
+      if (variesItemPresent) Combo.Items.Add(Theme.VariesItem);
       foreach (var kv in items) Combo.Items.Add(kv.Key);
       Combo.EndUpdate();
       if (before != null) SetValue(before);
@@ -40,8 +40,8 @@ public class ComboField : Field {
   public override bool ShowsVaries {
     get {
       if (!StartedVaries) return false;
-      if (editable) return Combo.Text.Trim().Length == 0 || Combo.Text == "‹varies - keep each object's value›";
-      return (Combo.SelectedItem as string) == "‹varies - keep each object's value›";
+      if (editable) return Combo.Text.Trim().Length == 0 || Combo.Text == Theme.VariesItem;
+      return (Combo.SelectedItem as string) == Theme.VariesItem;
     }
   }
   public override string Value {
@@ -63,7 +63,7 @@ public class ComboField : Field {
     else if (Combo.Items.Count > (variesItemPresent ? 1 : 0)) Combo.SelectedIndex = variesItemPresent ? 1 : 0;
   }
   protected override void SetVaries(){
-    if (!variesItemPresent){ variesItemPresent = true; Combo.Items.Insert(0, "‹varies - keep each object's value›"); }
+    if (!variesItemPresent){ variesItemPresent = true; Combo.Items.Insert(0, Theme.VariesItem); }
     Combo.SelectedIndex = 0;
     if (editable) Combo.Text = "";
   }

@@ -93,7 +93,7 @@ namespace AxisBridge.UI
                 "Created in AxisVM in this order on import. Every load grid offers these names.",
                 () => gridLc.Rows.Add("", ""), lcPresets));
 
-            tabs.SelectedIndex = Math.Max(0, Math.Min(2, initialTab));
+            tabs.SelectedIndex = Math.Max(TabMaterials, Math.Min(TabLoadCases, initialTab));
 
             var panel = Theme.Buttons(this, "OK", out Button ok, out Button cancel, null);
             ok.Click += (s, e) => Result = Collect();

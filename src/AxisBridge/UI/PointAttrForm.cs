@@ -77,7 +77,7 @@ namespace AxisBridge.UI
             get
             {
                 if (none) return "";
-                if (rAutoLong.Checked) return "autolong";
+                if (rAutoLong.Checked) return Loads.SpanTools.AutoLong;
                 if (rX.Checked) return "x";
                 if (rY.Checked) return "y";
                 if (rCustom.Checked) return vector.Text.Trim();

@@ -63,7 +63,7 @@ public class ReleaseField : Field {
     UpdateCustom();
   }
   protected override void SetVaries(){
-    if (!variesItem){ variesItem = true; preset.Items.Insert(0, "‹varies - keep each object's value›"); }
+    if (!variesItem){ variesItem = true; preset.Items.Insert(0, Theme.VariesItem); }
     preset.SelectedIndex = 0; UpdateCustom();
   }
 }

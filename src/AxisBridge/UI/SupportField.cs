@@ -44,7 +44,7 @@ public class SupportField : Field {
     UpdateCustom();
   }
   protected override void SetVaries(){
-    if (!variesItem){ variesItem = true; preset.Items.Insert(0, "‹varies - keep each object's value›"); }
+    if (!variesItem){ variesItem = true; preset.Items.Insert(0, Theme.VariesItem); }
     preset.SelectedIndex = 0;
     UpdateCustom();
   }
