@@ -210,8 +210,8 @@ namespace AxisBridge.Export
 
         private static int OriginalFaceCount(GeometryBase g)
         {
-            if (g is Brep) return ((Brep)g).Faces.Count;
-            if (g is Extrusion) { Brep b = ((Extrusion)g).ToBrep(); return b == null ? 1 : b.Faces.Count; }
+            if (g is Brep brep) return brep.Faces.Count;
+            if (g is Extrusion extrusion) { Brep b = extrusion.ToBrep(); return b == null ? 1 : b.Faces.Count; }
             return 1;
         }
 

@@ -35,7 +35,7 @@ namespace AxisBridge.UI
         public Action<RhinoDoc> PendingPick { get; set; }
 
         /// <summary>The selection being edited.</summary>
-        public System.Collections.Generic.IList<Rhino.DocObjects.RhinoObject> Objects { get; set; }
+        public IList<Rhino.DocObjects.RhinoObject> Objects { get; set; }
 
         protected AttrFormBase(string title, string subtitle, SelectionState state, AxLibrary library, RhinoDoc doc, Size size)
         {

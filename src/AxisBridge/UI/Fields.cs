@@ -112,7 +112,7 @@ namespace AxisBridge.UI
     /// </summary>
     public abstract class Field
     {
-        /// <summary>Ax_Geom_* key this field writes.</summary>
+        /// <summary>Ax_* key this field writes.</summary>
         public string Key;
         public abstract Control Control { get; }
 

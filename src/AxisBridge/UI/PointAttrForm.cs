@@ -282,7 +282,7 @@ namespace AxisBridge.UI
             {
                 Curve c = g as Curve;
                 if (c != null) e.Display.DrawCurve(c, TargetColor, 5);
-                else if (g is Rhino.Geometry.Point) e.Display.DrawPoint(((Rhino.Geometry.Point)g).Location,
+                else if (g is Rhino.Geometry.Point pt) e.Display.DrawPoint(pt.Location,
                     Rhino.Display.PointStyle.RoundActivePoint, 9, TargetColor);
             }
         }
@@ -393,7 +393,7 @@ namespace AxisBridge.UI
         readonly SupportField support;
         readonly TextField parts;
 
-        public PointAttrForm(SelectionState state, AxisBridge.Library.AxLibrary library, RhinoDoc doc)
+        public PointAttrForm(SelectionState state, AxLibrary library, RhinoDoc doc)
             : base("AxPoint - node attributes",
                    state.Count == 1 ? "1 point selected" : state.Count + " points selected",
                    state, library, doc, new Size(780, 520))

@@ -170,7 +170,7 @@ namespace AxisBridge.Visualize
             string list = null;
             if (fields.TryGetValue(wantStart ? "start" : "end", out var part)) list = part;
             else if (fields.Count == 0) list = raw;
-            if (string.IsNullOrEmpty(list)) return wantStart ? "rigid" : "rigid";
+            if (string.IsNullOrEmpty(list)) return "rigid";
             var values = list.Split(new[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries);
             System.Text.StringBuilder sb = new System.Text.StringBuilder();
             for (int i = 0; i < values.Length && i < 6; i++)
